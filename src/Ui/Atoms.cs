@@ -21,41 +21,8 @@ using Vintagestory.API.Common;
 namespace LorlaRia.Ui;
 
 /// <summary>Медная табличка</summary>
-public sealed class Plate : StatefulWidget
+public sealed partial class Plate : StatefulWidget
 {
-    public readonly string? Label;
-    public readonly Action? OnTap;
-    public readonly bool Accent;
-    public readonly float Height;
-    public readonly float FontSize;
-    /// <summary>
-    /// Tooltip shown instead of Hint while the plate is disabled; when null, a disabled plate falls
-    /// back to Hint.
-    /// </summary>
-    public readonly string? Reason;
-    public readonly string? Hint;
-    public readonly bool Enabled;
-    /// <summary>
-    /// Zero or less leaves the width to the content; a positive value becomes a lower bound through
-    /// ConstrainedBox, with no upper bound.
-    /// </summary>
-    public readonly float MinWidth;
-    /// <summary>
-    /// A ghost plate draws no plate surface unless it is hovered or pressed while enabled, and it
-    /// uses the tightest padding.
-    /// </summary>
-    public readonly bool Ghost;
-    /// <summary>
-    /// When set, this replaces the label text entirely, takes no computed color, and gets padding
-    /// 8.
-    /// </summary>
-    public readonly Widget? Child;
-    /// <summary>
-    /// Init-only, so it is set with an object initializer; when choosing the look it ranks below
-    /// press, hover and Accent.
-    /// </summary>
-    public bool Danger { get; init; }
-
     public Plate(Action? onTap,
         string? label = null,
         bool accent = false,
@@ -67,22 +34,9 @@ public sealed class Plate : StatefulWidget
         float minWidth = 0,
         bool ghost = false,
         Widget? child = null,
-        Key? key = null) : base(key)
+        Key? key = null) : this(label, onTap, enabled, reason, hint, minWidth, height, fontSize, accent, child, ghost, key)
     {
-        Label = label;
-        OnTap = onTap;
-        Accent = accent;
-        Height = height;
-        FontSize = fontSize;
-        Reason = reason;
-        Hint = hint;
-        Enabled = enabled;
-        MinWidth = minWidth;
-        Ghost = ghost;
-        Child = child;
     }
-
-    public override State CreateState() => new PlateState();
 }
 
 internal sealed class PlateState : State<Plate>

@@ -29,8 +29,8 @@ namespace LorlaRia.Ui
         public override Widget Build(BuildContext ctx) =>
             new SizedBox(width, 34,
                 W.Row(6,
-                    new Plate("‹", () => prev?.Invoke(), true, padY: 30f, padX: 30f, width: 20f),
+                    new Plate("‹", () => prev?.Invoke(), true, minWidth: 20f, height: 34f),
                     new Expanded(new Center(new Text(value ?? "", T.Centered(T.OneLine(T.Body(15f))))), 1),
-                    new Plate("›", () => next?.Invoke(), true, padY: 30f, padX: 30f, width: 20f)));
+                    new Plate("›", () => next?.Invoke(), true, minWidth: 20f, height: 34f)));
     }
 }

@@ -83,7 +83,7 @@ public static class W
 
     // The seal, tinted to its status colour.
     public static GuiWidget Seal(Vector4 tint, float size = 12f) =>
-        new PixelImage(Kit.Tex("seal"), size, size, tint, alphaMask: true);
+        new PixelImage(Kit.Tex("seal"), size, size, tint);
 
     // A status tag: recessed ink plate with a status outline.
     public static GuiWidget Tag(string s, bool bad = false, bool off = false)
