@@ -58,7 +58,10 @@ public class LHNotice : ModSystem
     /// </summary>
     static readonly Dictionary<string, LHTone> tones = new();
 
-    public override double ExecuteOrder() => 0.05;
+    /// <summary>
+    /// After LHUiSystem (0.05), whose client start resets the HUD that this adds its panel to.
+    /// </summary>
+    public override double ExecuteOrder() => 0.06;
 
     /// <summary>
     /// Start runs on both sides, so the message type is registered before the server sends or the

@@ -158,9 +158,16 @@ namespace StandIn
                 if (d.ShouldReceiveRenderEvents()) d.OnRenderGUI(dt);
         }
 
+        /// <summary>Runs frames for that long, paced to real time as the game's frames are.</summary>
         public void Run(double seconds, float dt = 1 / 60f)
         {
-            for (int i = 0; i < (int)Math.Round(seconds / dt); i++) Step(dt);
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            for (int i = 0; i < (int)Math.Round(seconds / dt); i++)
+            {
+                var wait = TimeSpan.FromSeconds(i * dt) - clock.Elapsed;
+                if (wait > TimeSpan.Zero) System.Threading.Thread.Sleep(wait);
+                Step(dt);
+            }
         }
 
         public void SavePng(string path)
@@ -168,6 +175,9 @@ namespace StandIn
             using var f = File.Create(path);
             Client.RenderImpl.Frame.Encode(f, SKEncodedImageFormat.Png, 100);
         }
+
+        /// <summary>Every text the open widget dialogs show, bottom dialog first.</summary>
+        public List<string> ScreenTexts() => Client.GuiImpl.OpenedGuis.OrderBy(d => d.DrawOrder).OfType<Gui.GuiBase>().SelectMany(d => d.Texts()).ToList();
 
         /// <summary>Adds block atlas pages; the chunk renderer then makes room for them.</summary>
         public void AddAtlasPages(int count)

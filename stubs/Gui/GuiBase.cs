@@ -87,6 +87,13 @@ namespace Gui
 
         RenderObject Tree => root?.FindRenderObject();
 
+        /// <summary>The texts the laid-out tree shows, in paint order.</summary>
+        public IEnumerable<string> Texts()
+        {
+            IEnumerable<RenderObject> All(RenderObject r) => r == null ? Enumerable.Empty<RenderObject>() : r.Children.SelectMany(All).Prepend(r);
+            return All(Tree).OfType<Gui.Widgets.Basic.RenderText>().Select(t => t.Value);
+        }
+
         void LayOut()
         {
             var ro = Tree;
