@@ -199,11 +199,6 @@ namespace Vintagestory.API.Client
         {
             using var paint = new SKPaint { IsAntialias = true };
             using var font = new SKFont(SKTypeface.Default, 14 * RuntimeEnv.GUIScale);
-            foreach (var g in grids.Values)
-            {
-                paint.Color = new SKColor(60, 50, 40);
-                cv.DrawRect(SKRect.Create((float)g.Bounds.absX, (float)g.Bounds.absY, (float)g.Bounds.OuterWidth, (float)g.Bounds.OuterHeight), paint);
-            }
             foreach (var p in parts)
             {
                 var r = SKRect.Create((float)p.Bounds.absX, (float)p.Bounds.absY, (float)p.Bounds.OuterWidth, (float)p.Bounds.OuterHeight);
@@ -214,6 +209,11 @@ namespace Vintagestory.API.Client
                     paint.Color = SKColors.White;
                     cv.DrawText(p.Text, r.MidX, r.MidY + font.Size / 3, SKTextAlign.Center, font, paint);
                 }
+            }
+            foreach (var g in grids.Values)
+            {
+                paint.Color = new SKColor(60, 50, 40);
+                cv.DrawRect(SKRect.Create((float)g.Bounds.absX, (float)g.Bounds.absY, (float)g.Bounds.OuterWidth, (float)g.Bounds.OuterHeight), paint);
             }
         }
     }

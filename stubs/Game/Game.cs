@@ -209,12 +209,14 @@ namespace StandIn
         public void MouseUp(int x, int y) => Mouse((d, e) => d.OnMouseUp(e), new MouseEvent { X = x, Y = y });
         public void MouseWheel(int x, int y, float delta) => Mouse((d, e) => d.OnMouseWheel(e), new MouseEvent { X = x, Y = y, Delta = delta });
 
-        /// <summary>Shuts down: every system of both sides is disposed, the client's first.</summary>
+        /// <summary>Shuts down: every system of both sides is disposed, the client's first, then the renderers left.</summary>
         public void Dispose()
         {
             foreach (var side in new[] { EnumAppSide.Client, EnumAppSide.Server })
                 foreach (var s in Systems(side)) s.Dispose();
             systems.Clear();
+            foreach (var r in Client.Events.Renderers.Select(x => x.r).Distinct().ToList()) r.Dispose();
+            Client.Events.Renderers.Clear();
         }
     }
 }
