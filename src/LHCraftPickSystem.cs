@@ -575,6 +575,20 @@ namespace LorlaRia
             LHTicks.Log = api.Logger;
         }
 
+        public override void Start(ICoreAPI api)
+        {
+            // lhperf start | stop | report: the command that LHTicks.Report names, on both sides;
+            // each answers with the report.
+            api.ChatCommands.Create("lhperf").HandleWith(args =>
+            {
+                string word = args.RawArgs.PopWord();
+                if (word == "start") LHTicks.Start();
+                else if (word == "stop") LHTicks.Stop();
+                else if (word != "report") return TextCommandResult.Error("lhperf start | stop | report");
+                return TextCommandResult.Success(LHTicks.Report());
+            });
+        }
+
         public override void StartServerSide(ICoreServerAPI api)
         {
             // Logs the report once each time a save is loaded on the server; a failure to build it

@@ -32,7 +32,6 @@ namespace Vintagestory.API.Common
 
     public interface IChatCommand
     {
-        IChatCommand WithDescription(string description);
         IChatCommand HandleWith(OnCommandDelegate handler);
     }
 

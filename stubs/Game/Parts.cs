@@ -226,7 +226,6 @@ namespace StandIn
         internal class Command : IChatCommand
         {
             internal OnCommandDelegate Handler;
-            public IChatCommand WithDescription(string description) => this;
             public IChatCommand HandleWith(OnCommandDelegate handler) { Handler = handler; return this; }
         }
     }
