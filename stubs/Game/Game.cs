@@ -83,8 +83,9 @@ namespace StandIn
         {
             var info = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "modinfo.json"))).RootElement;
             string modid = info.GetProperty("modid").GetString();
-            var asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == modid)
-                      ?? Assembly.LoadFrom(Path.Combine(folder, modid + ".dll"));
+            Assembly asm;
+            try { asm = Assembly.Load(new AssemblyName(modid)); }   // already referenced by the host
+            catch (FileNotFoundException) { asm = Assembly.LoadFrom(Path.Combine(folder, modid + ".dll")); }
             mods.Add(asm);
             EnableMod(modid);
             string assets = Path.Combine(folder, "assets");

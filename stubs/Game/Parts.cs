@@ -158,6 +158,18 @@ namespace StandIn
         public bool IsModEnabled(string modid) => game.EnabledMods.Contains(modid);
     }
 
+    /// <summary>A plain inventory of a block: a row of slots.</summary>
+    public class InventoryGeneric : InventoryBase
+    {
+        readonly ItemSlot[] slots;
+        public InventoryGeneric(int count, string className, ICoreAPI api) : base(className, api)
+        {
+            slots = Enumerable.Range(0, count).Select(_ => new ItemSlot()).ToArray();
+        }
+        public override int Count => slots.Length;
+        public override ItemSlot this[int slotId] { get => slots[slotId]; set => slots[slotId] = value; }
+    }
+
     public class InventoryManager : IPlayerInventoryManager
     {
         public readonly Dictionary<string, IInventory> Own = new();

@@ -90,7 +90,8 @@ namespace Gui
         /// <summary>The texts the laid-out tree shows, in paint order.</summary>
         public IEnumerable<string> Texts()
         {
-            IEnumerable<RenderObject> All(RenderObject r) => r == null ? Enumerable.Empty<RenderObject>() : r.Children.SelectMany(All).Prepend(r);
+            IEnumerable<RenderObject> All(RenderObject r) => r == null ? Enumerable.Empty<RenderObject>()
+                : (r is RenderTooltip { Showing: false } ? r.Children.Take(1) : r.Children).SelectMany(All).Prepend(r);
             return All(Tree).OfType<Gui.Widgets.Basic.RenderText>().Select(t => t.Value);
         }
 

@@ -297,8 +297,10 @@ namespace Gui.Widgets.Inventory
                 p.Style = SKPaintStyle.Fill;
                 p.Color = SKColors.White;
                 using var font = new SKFont(SKTypeface.Default, 10);
-                string name = stack.GetName();
-                cv.DrawText(name.Length > 9 ? name[^9..] : name, Size.X / 2, Size.Y / 2, SKTextAlign.Center, font, p);
+                // The name, without its domain, one dash-separated word a line.
+                var words = stack.GetName().Split(':')[^1].Split('-');
+                for (int i = 0; i < words.Length; i++)
+                    cv.DrawText(words[i], Size.X / 2, Size.Y / 2 + (i - (words.Length - 1) / 2f) * 11 + 3, SKTextAlign.Center, font, p);
                 if (stack.StackSize > 1) cv.DrawText(stack.StackSize.ToString(), Size.X - 3, Size.Y - 4, SKTextAlign.Right, font, p);
             }
         }
