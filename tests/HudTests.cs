@@ -1,3 +1,4 @@
+using LorlaRia.Ui;
 using SkiaSharp;
 using Xunit;
 
@@ -27,6 +28,21 @@ namespace LorlaRia.Tests
             Assert.Null(LHOverlay.HoldZone);
             Assert.Null(LHOverlay.HoldCaption);
             Assert.Equal(0, Harness.Pixels(game, UnderCentre, Green));
+        }
+
+        [Fact]
+        public void ThrowingPanelsAreSkippedAndActionPanelsStackAtTheBottomCentre()
+        {
+            using var game = Harness.Start();
+            LhHud.Add(game.Client, () => throw new System.InvalidOperationException("broken panel"), 1);
+            LhHud.Add(game.Client, () => HudPanel.Action(W.Txt("first", T.Body())), 2);
+            LhHud.Add(game.Client, () => HudPanel.Action(W.Txt("second", T.Body())), 3);
+            LhHud.Add(game.Client, () => HudPanel.Corner(W.Txt("corner", T.Body())), 4);
+            game.Run(0.2);
+            Assert.Contains(game.Client.Log.Lines, l => l == "[Client] Debug: [lorlaria] панель HUD: broken panel");
+            Assert.Equal(new[] { "corner", "second", "first" }, game.ScreenTexts());
+            // The panels' dark plate (1d1712 at 94% over the ground) shows at the bottom centre.
+            Assert.True(Harness.Pixels(game, new SKRectI(560, 400, 720, 580), new SKColor(0x20, 0x1b, 0x14), 8) > 200);
         }
     }
 }
