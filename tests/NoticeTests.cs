@@ -22,6 +22,16 @@ namespace LorlaRia.Tests
         }
 
         [Fact]
+        public void AnExplicitToneWinsOverTheCode()
+        {
+            using var game = Harness.Start();
+            LHNotice.Send(game.ServerPlayer, "saveok", "lorlaria:ui-close", LHTone.Warn);
+            game.Run(0.3);
+            Assert.True(Harness.Pixels(game, BottomRight, new SKColor(0xdc, 0xbf, 0x86)) > 20);
+            Assert.Equal(0, Harness.Pixels(game, BottomRight, new SKColor(0xa6, 0xd9, 0x82)));
+        }
+
+        [Fact]
         public void OnePlatePerCodeAtMostThreeAndTheyExpire()
         {
             using var game = Harness.Start();

@@ -1,6 +1,7 @@
 /*
  * Protobuf message for server notices; the member numbers fix the wire format, so client and
- * server must agree on them. Tone is -1 on a newly constructed object.
+ * server must agree on them. Tone is -1 on a newly constructed object, and is always sent, so an
+ * explicit tone 0 (Warn) is not lost to protobuf-net's skipping of zero values.
  */
 using OpenTK.Mathematics;
 using HarmonyLib;
@@ -21,7 +22,7 @@ namespace LorlaRia.Ui
         [ProtoMember(1)] public string Code;
         [ProtoMember(2)] public string Key;
         [ProtoMember(3)] public string[] Args;
-        [ProtoMember(4)] public int Tone = -1;
+        [ProtoMember(4, IsRequired = true)] public int Tone = -1;
         [ProtoMember(5)] public bool Raw;
     }
 }
