@@ -63,6 +63,16 @@ namespace LorlaRia.Tests
         static void Click(Game g, SKPointI p) { Press(g, p.X, p.Y); Release(g, p.X, p.Y); }
         static SKPointI Mid(SKRectI r) => new(r.MidX, r.MidY);
 
+        /// <summary>Holds the pointer down on the hold plate, then lets go and lets it settle.</summary>
+        static void HoldFor(Game g, Window w, double seconds)
+        {
+            var p = Mid(w.Rect(w.Hold));
+            Press(g, p.X, p.Y);
+            g.Run(seconds);
+            Release(g, p.X, p.Y);
+            g.Run(0.4);
+        }
+
         [Fact]
         public void WindowOpensTakesTapsAndHoldsAndClosesWithItsButton()
         {
@@ -75,11 +85,7 @@ namespace LorlaRia.Tests
             Assert.Equal(1, w.Taps);
             Assert.Contains("game:sounds/menubutton_wood", game.SoundsStarted);
 
-            var hold = Mid(w.Rect(w.Hold));
-            Press(game, hold.X, hold.Y);
-            game.Run(0.45);
-            Release(game, hold.X, hold.Y);
-            game.Run(0.4);
+            HoldFor(game, w, 0.45);
             Assert.Equal(1, w.Commits);
             Assert.Contains("game:sounds/effect/latch", game.SoundsStarted);
             Assert.True(game.SoundsStarted.Count(s => s == "game:sounds/tick") >= 4);
@@ -113,11 +119,7 @@ namespace LorlaRia.Tests
         {
             var (game, w) = Open();
             using var _ = game;
-            var hold = Mid(w.Rect(w.Hold));
-            Press(game, hold.X, hold.Y);
-            game.Run(0.15);
-            Release(game, hold.X, hold.Y);
-            game.Run(0.5);
+            HoldFor(game, w, 0.15);
             Assert.Equal(0, w.Commits);
             Assert.DoesNotContain("game:sounds/effect/latch", game.SoundsStarted);
         }

@@ -43,7 +43,6 @@ namespace Vintagestory.API.Datastructures
         public JsonObject(JsonNode node) { this.node = node; }
         public static JsonObject Parse(string json) => new(JsonNode.Parse(json));
         public JsonObject this[string key] => new(node is System.Text.Json.Nodes.JsonObject o ? o[key] : null);
-        public bool Exists => node != null;
         public bool AsBool(bool defaultValue = false) => node is JsonValue v && v.TryGetValue(out bool b) ? b : defaultValue;
         public T AsObject<T>(T defaultValue = default) => node == null ? defaultValue : node.Deserialize<T>();
     }

@@ -50,7 +50,6 @@ namespace StandIn
         public IShaderProgram CurrentActiveShader { get; set; }
         public DefaultShaderUniforms ShaderUniforms { get; } = new();
         public IShaderProgram GetEngineShader(EnumShaderProgram program) => Final;
-        public int TextureCount => textures.Count;
 
         int Store(SKBitmap bmp, LoadedTexture t)
         {
@@ -119,7 +118,6 @@ namespace StandIn
     /// <summary>What both sides' APIs share.</summary>
     public abstract class CoreApi : ICoreAPI
     {
-        public readonly Game Game;
         public readonly Logger Log;
         public readonly EventApi Events;
         public readonly NetworkApi Net;
@@ -127,11 +125,10 @@ namespace StandIn
         public readonly ChatCommands Commands = new();
         protected CoreApi(Game game, EnumAppSide side)
         {
-            Game = game;
             Side = side;
             Log = new Logger(side.ToString());
             Events = new EventApi(game);
-            Net = new NetworkApi(game, side == EnumAppSide.Client);
+            Net = new NetworkApi(game);
             TheWorld = new World(game);
             Assets = new AssetManager(game.AssetRoots);
             ModLoader = new ModLoader(game);

@@ -43,8 +43,6 @@ namespace StandIn
         public event Action LevelFinalize, SaveGameLoaded;
         public EventApi(Game game) { this.game = game; }
 
-        public int ListenerCount => timers.Count(t => t.Interval > 0);
-
         public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)
         {
             var t = new Timer { Id = nextId++, Fn = onGameTick, Interval = Math.Max(1, millisecondInterval), Last = game.ElapsedMilliseconds };
@@ -85,10 +83,9 @@ namespace StandIn
     {
         readonly Game game;
         readonly string name;
-        readonly bool client;
         readonly HashSet<Type> types = new();
         internal readonly Dictionary<Type, Delegate> Handlers = new();
-        public Channel(Game game, string name, bool client) { this.game = game; this.name = name; this.client = client; }
+        public Channel(Game game, string name) { this.game = game; this.name = name; }
 
         public INetworkChannel RegisterMessageType<T>() { types.Add(typeof(T)); return this; }
 
@@ -112,12 +109,11 @@ namespace StandIn
     public class NetworkApi : IClientNetworkAPI, IServerNetworkAPI
     {
         readonly Game game;
-        readonly bool client;
         internal readonly Dictionary<string, Channel> Channels = new();
-        public NetworkApi(Game game, bool client) { this.game = game; this.client = client; }
+        public NetworkApi(Game game) { this.game = game; }
         public INetworkChannel RegisterChannel(string channelName)
         {
-            if (!Channels.TryGetValue(channelName, out var c)) Channels[channelName] = c = new Channel(game, channelName, client);
+            if (!Channels.TryGetValue(channelName, out var c)) Channels[channelName] = c = new Channel(game, channelName);
             return c;
         }
         IClientNetworkChannel IClientNetworkAPI.GetChannel(string channelName) => Channels[channelName];

@@ -44,7 +44,6 @@ namespace Gui.Widgets.Animations
 
     public static class Curves
     {
-        public static Curve Linear = new(t => t);
         public static Curve EaseOut = new(t => 1 - (1 - t) * (1 - t));
         public static Curve EaseOutCubic = new(t => 1 - Math.Pow(1 - t, 3));
     }

@@ -261,7 +261,6 @@ namespace Gui.Widgets.Framework
         public float Y { get; set; }
         public Vector2 Size { get; protected set; }
         public LayoutConstraints Constraints { get; private set; }
-        internal bool NeedsLayout = true, NeedsPaint = true;
 
         /// <summary>How far the children are moved from this box's origin when painted and hit.</summary>
         internal virtual Vector2 ChildShift => Vector2.Zero;
@@ -270,7 +269,6 @@ namespace Gui.Widgets.Framework
         {
             Constraints = constraints;
             PerformLayout();
-            NeedsLayout = false;
         }
 
         /// <summary>Without other rules, the first child takes the constraints and this box its size.</summary>
@@ -294,7 +292,6 @@ namespace Gui.Widgets.Framework
             cv.Translate(ChildShift.X, ChildShift.Y);
             PaintChildren(ctx);
             cv.Restore();
-            NeedsPaint = false;
         }
 
         internal virtual void PaintChildren(PaintingContext ctx) { foreach (var c in Children) c.Paint(ctx); }
@@ -319,14 +316,14 @@ namespace Gui.Widgets.Framework
             return p;
         }
 
-        public void MarkNeedsLayout() => NeedsLayout = true;
-        public void MarkNeedsPaint() => NeedsPaint = true;
+        // The dialog lays out and paints its whole tree every frame, so these ask for what happens anyway.
+        public void MarkNeedsLayout() { }
+        public void MarkNeedsPaint() { }
 
         internal void SetChildren(IEnumerable<RenderObject> kids)
         {
             Children.Clear();
             foreach (var k in kids) { k.Parent = this; Children.Add(k); }
-            MarkNeedsLayout();
         }
     }
 
@@ -383,17 +380,11 @@ namespace Gui.Widgets.Framework
 
     public class ThemeData
     {
-        public ColorScheme ColorScheme { get; }
-        public TextTheme TextTheme { get; }
         public ItemSlotStyle ItemSlotStyle { get; }
-        public DropdownStyle DropdownStyle { get; }
-        public SliderStyle SliderStyle { get; }
-        public TextFieldStyle TextFieldStyle { get; }
         public ThemeData(ColorScheme colorScheme, TextTheme textTheme, object a3, ItemSlotStyle itemSlotStyle, object a5,
             DropdownStyle dropdownStyle, object a7, object a8, SliderStyle sliderStyle, object a10, TextFieldStyle textFieldStyle, object a12)
         {
-            ColorScheme = colorScheme; TextTheme = textTheme; ItemSlotStyle = itemSlotStyle; DropdownStyle = dropdownStyle;
-            SliderStyle = sliderStyle; TextFieldStyle = textFieldStyle;
+            ItemSlotStyle = itemSlotStyle;
         }
     }
 

@@ -26,15 +26,6 @@ namespace Gui.Widgets.Layout
         internal Vector2 Place(Vector2 outer, Vector2 inner) => new((outer.X - inner.X) * (X + 1) / 2, (outer.Y - inner.Y) * (Y + 1) / 2);
     }
 
-    /// <summary>A box of the given width and height; a missing side takes the child's size.</summary>
-    public class SizedBox : SingleChildWidget
-    {
-        readonly float? width, height;
-        public SizedBox(float? width = null, float? height = null, Widget child = null) : base(child) { this.width = width; this.height = height; }
-        public override RenderObject CreateRenderObject() => new RenderConstrained { Extra = LayoutConstraints.TightFor(width, height) };
-        public override void UpdateRenderObject(RenderObject ro) => ((RenderConstrained)ro).Extra = LayoutConstraints.TightFor(width, height);
-    }
-
     public class ConstrainedBox : SingleChildWidget
     {
         readonly LayoutConstraints constraints;
@@ -43,21 +34,28 @@ namespace Gui.Widgets.Layout
         public override void UpdateRenderObject(RenderObject ro) => ((RenderConstrained)ro).Extra = constraints;
     }
 
+    /// <summary>A box of the given width and height; a missing side takes the child's size.</summary>
+    public class SizedBox : ConstrainedBox
+    {
+        public SizedBox(float? width = null, float? height = null, Widget child = null) : base(LayoutConstraints.TightFor(width, height), child) { }
+    }
+
+    /// <summary>Its child laid out in the extra constraints, kept inside its own.</summary>
     class RenderConstrained : RenderBox
     {
         public LayoutConstraints Extra;
         protected override void PerformLayout()
         {
             var c = Extra.Enforce(Constraints);
-            if (Children.Count == 0)
+            var inner = Vector2.Zero;
+            if (Children.Count > 0)
             {
-                Size = c.Constrain(new Vector2(float.IsPositiveInfinity(c.MinWidth) ? 0 : c.MinWidth, c.MinHeight));
-                return;
+                var ch = Children[0];
+                ch.X = 0; ch.Y = 0;
+                ch.Layout(c);
+                inner = ch.Size;
             }
-            var ch = Children[0];
-            ch.X = 0; ch.Y = 0;
-            ch.Layout(c);
-            Size = c.Constrain(ch.Size);
+            Size = c.Constrain(inner);
         }
     }
 

@@ -86,7 +86,7 @@ namespace Gui.Widgets.Basic
         readonly TextStyle style;
         public Text(string text, TextStyle style) { this.text = text ?? ""; this.style = style ?? new TextStyle(); }
         public override RenderObject CreateRenderObject() => new RenderText { Value = text, Style = style };
-        public override void UpdateRenderObject(RenderObject ro) { var r = (RenderText)ro; r.Value = text; r.Style = style; r.MarkNeedsLayout(); }
+        public override void UpdateRenderObject(RenderObject ro) { var r = (RenderText)ro; r.Value = text; r.Style = style; }
     }
 
     /// <summary>Words wrapped to the width when SoftWrap is on, at most MaxLines lines, an ellipsis where cut.</summary>
