@@ -17,7 +17,8 @@ namespace LorlaRia.Tests
     {
         sealed class Window : LhDialog
         {
-            public readonly GlobalKey Tap = new(), Locked = new(), Hold = new(), Tab = new(), Step = new(), Slide = new();
+            public readonly GlobalKey Tap = new(), Locked = new(), Hold = new(), Tab = new(), Step = new(), Slide = new(), Well = new();
+            public readonly Gui.Widgets.Scroll.ScrollController Scroll = new();
             public readonly Poke Poke = new();
             public int Taps, Commits, Builds, Prev, Next, TabTaps, LiveMs = 60000;
             public float Slid = -1;
@@ -32,7 +33,8 @@ namespace LorlaRia.Tests
                 W.Row(4, new LeatherTab("Tab", false, () => TabTaps++, Tab), new LeatherTab("Active", true, () => TabTaps++)),
                 new Live(() => { Builds++; return W.Txt("live", T.Body()); }, LiveMs, Poke),
                 new Live(() => new Stepper("v", () => Prev++, () => Next++), key: Step),
-                new Live(() => new TubeSlider(0, 0, 100, v => Slid = v, 200), key: Slide));
+                new Live(() => new TubeSlider(0, 0, 100, v => Slid = v, 200), key: Slide),
+                new ScrollWell(W.Col(4, Enumerable.Range(1, 20).Select(i => W.Txt("line " + i, T.Body())).ToArray()), 200, 60, Scroll, Well));
 
             public SKRectI Rect(GlobalKey k)
             {
@@ -139,7 +141,7 @@ namespace LorlaRia.Tests
         }
 
         [Fact]
-        public void SliderStepperAndTabsAnswerThePointer()
+        public void SliderStepperTabsAndScrollAnswerThePointer()
         {
             var (game, w) = Open();
             using var _ = game;
@@ -160,6 +162,14 @@ namespace LorlaRia.Tests
             Click(game, Mid(tab));
             Click(game, new SKPointI(tab.Right + 20, tab.MidY));
             Assert.Equal(1, w.TabTaps);
+
+            var well = Mid(w.Rect(w.Well));
+            game.MouseWheel(well.X, well.Y, -1);
+            game.Step();
+            Assert.Equal(40f, w.Scroll.Offset);
+            game.MouseWheel(well.X, well.Y, -100);
+            Assert.Equal(w.Scroll.MaxOffset, w.Scroll.Offset);
+            Assert.True(w.Scroll.MaxOffset > 300);
         }
 
         [Fact]
