@@ -145,25 +145,33 @@ namespace Gui
 
         PointerEvent Event => new(pointer);
 
-        public override void OnMouseMove(MouseEvent args)
+        /// <summary>Hit-tests the point and tells the hover targets the pointer came onto or left.</summary>
+        List<RenderObject> Hover(MouseEvent e)
         {
-            var path = Hit(args);
+            var path = Hit(e);
             var now = path.OfType<IHoverTarget>().ToHashSet();
             foreach (var h in hovered.Where(h => !now.Contains(h)).ToList()) { hovered.Remove(h); h.Exit(Event); }
             foreach (var h in now.Where(h => !hovered.Contains(h))) { hovered.Add(h); h.Enter(Event); }
             Cursor = path.OfType<RenderMouseRegion>().LastOrDefault()?.Cursor;
-            dragging?.DragTo(pointer.X - dragging.LocalToGlobal(Vector2.Zero).X);
+            return path;
+        }
+
+        void Drag() => dragging?.DragTo(pointer.X - dragging.LocalToGlobal(Vector2.Zero).X);
+
+        public override void OnMouseMove(MouseEvent args)
+        {
+            var path = Hover(args);
+            Drag();
             if (path.Count > 0 && RegistersHitBounds) args.Handled = true;
         }
 
         public override void OnMouseDown(MouseEvent args)
         {
-            OnMouseMove(new MouseEvent { X = args.X, Y = args.Y });
-            var path = Hit(args);
+            var path = Hover(args);
             if (path.Count == 0 || !RegistersHitBounds) return;
             args.Handled = true;
             dragging = path.OfType<Slider.RenderSlider>().LastOrDefault();
-            dragging?.DragTo(pointer.X - dragging.LocalToGlobal(Vector2.Zero).X);
+            Drag();
             pressed = path.OfType<RenderGesture>().LastOrDefault(g => g.TakesPress);
             pressed?.OnDown?.Invoke(Event);
         }

@@ -35,6 +35,7 @@ namespace Gui.Rendering
         }
     }
 
+    /// <summary>RGBA colours from 0 to 1 as Skia colours, rounded and clamped.</summary>
     static class Colors
     {
         public static SKColor Sk(Vector4 c) => new((byte)Math.Clamp(c.X * 255 + .5f, 0, 255), (byte)Math.Clamp(c.Y * 255 + .5f, 0, 255),

@@ -107,16 +107,11 @@ namespace Gui.Widgets.Input
             {
                 using var p = new SKPaint { IsAntialias = true };
                 float mid = Size.Y / 2;
-                if (Spec.trackColor is { } tc) { p.Color = Colors.Of(tc); context.Canvas.DrawRect(0, mid - 2, Size.X, 4, p); }
-                if (Spec.barColor is { } bc) { p.Color = Colors.Of(bc); context.Canvas.DrawRect(0, mid - 2, Size.X * T, 4, p); }
-                if (Spec.knobColor is { } kc) { p.Color = Colors.Of(kc); context.Canvas.DrawCircle(Size.X * T, mid, 6, p); }
+                if (Spec.trackColor is { } tc) { p.Color = Colors.Sk(tc); context.Canvas.DrawRect(0, mid - 2, Size.X, 4, p); }
+                if (Spec.barColor is { } bc) { p.Color = Colors.Sk(bc); context.Canvas.DrawRect(0, mid - 2, Size.X * T, 4, p); }
+                if (Spec.knobColor is { } kc) { p.Color = Colors.Sk(kc); context.Canvas.DrawCircle(Size.X * T, mid, 6, p); }
             }
         }
-    }
-
-    static class Colors
-    {
-        public static SKColor Of(Vector4 c) => new((byte)(Math.Clamp(c.X, 0, 1) * 255), (byte)(Math.Clamp(c.Y, 0, 1) * 255), (byte)(Math.Clamp(c.Z, 0, 1) * 255), (byte)(Math.Clamp(c.W, 0, 1) * 255));
     }
 }
 
@@ -241,8 +236,8 @@ namespace Gui.Widgets.Scroll
                 float content = c.Viewport + c.MaxOffset, thumbH = content > 0 ? Math.Max(12, h * c.Viewport / content) : h;
                 float y = c.MaxOffset > 0 ? (h - thumbH) * c.Offset / c.MaxOffset : 0;
                 using var p = new SKPaint { IsAntialias = true };
-                if (Spec.track is { } t) { p.Color = Gui.Widgets.Input.Colors.Of(t); ctx.Canvas.DrawRoundRect(SKRect.Create(x, Y, Spec.thickness, h), Spec.radius, Spec.radius, p); }
-                p.Color = Gui.Widgets.Input.Colors.Of(Spec.thumb ?? Vector4.One);
+                if (Spec.track is { } t) { p.Color = Colors.Sk(t); ctx.Canvas.DrawRoundRect(SKRect.Create(x, Y, Spec.thickness, h), Spec.radius, Spec.radius, p); }
+                p.Color = Colors.Sk(Spec.thumb ?? Vector4.One);
                 ctx.Canvas.DrawRoundRect(SKRect.Create(x, Y + y, Spec.thickness, thumbH), Spec.radius, Spec.radius, p);
             }
         }
@@ -287,10 +282,10 @@ namespace Gui.Widgets.Inventory
             {
                 var cv = context.Canvas;
                 using var p = new SKPaint { IsAntialias = true };
-                p.Color = Gui.Widgets.Input.Colors.Of(hover ? Style.HoverColor : Style.BackgroundColor);
+                p.Color = Colors.Sk(hover ? Style.HoverColor : Style.BackgroundColor);
                 cv.DrawRect(0, 0, Size.X, Size.Y, p);
                 p.Style = SKPaintStyle.Stroke;
-                p.Color = Gui.Widgets.Input.Colors.Of(hover ? Style.BorderHoverColor : Style.BorderColor);
+                p.Color = Colors.Sk(hover ? Style.BorderHoverColor : Style.BorderColor);
                 cv.DrawRect(0.5f, 0.5f, Size.X - 1, Size.Y - 1, p);
                 var stack = Slot?.Itemstack;
                 if (stack == null) return;
