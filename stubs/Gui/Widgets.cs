@@ -166,11 +166,11 @@ namespace Gui.Widgets.Scroll
         public float Offset { get; private set; }
         public float MaxOffset { get; internal set; }
         public float Viewport { get; internal set; }
-        ITickerProvider vsync;
-        public void Attach(ITickerProvider vsync) => this.vsync = vsync;
+        /// <summary>Scrolling here jumps rather than animates, so the ticker is not needed.</summary>
+        public void Attach(ITickerProvider vsync) { }
         public void JumpTo(float offset) => Offset = Math.Clamp(offset, 0, MaxOffset);
         internal void Clamp() => Offset = Math.Clamp(Offset, 0, MaxOffset);
-        public void Dispose() => vsync = null;
+        public void Dispose() { }
     }
 
     public class SingleChildScrollView : SingleChildWidget
