@@ -3,8 +3,8 @@
 
 uniform sampler2D primaryScene;
 uniform vec2 invFrameSize;
-uniform int glowParts;
-uniform int bloomParts;
+uniform sampler2D glowParts;
+uniform sampler2D bloomParts;
 
 in vec2 texCoord;
 out vec4 outColor;

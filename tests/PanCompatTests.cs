@@ -15,12 +15,17 @@ namespace LorlaRia.Tests
         [Fact]
         public void WithTheJewelryModThePanGetsItsTableAndTheMatchingBlocksAsHint()
         {
-            using var game = Harness.Start(g => g.EnableMod("canjewelry"));
+            using var game = Harness.Start(g =>
+            {
+                g.EnableMod("canjewelry");
+                g.BlockTypes.Add(("game:sand-limestone", typeof(Block), null));
+                g.BlockTypes.Add(("game:gravel-andesite", typeof(Block), null));
+            });
             Assert.Equal(new[] { "game:gravel-*", "game:sand-*" }, Pan(game.Server.TheWorld).dropsBySourceMat.Keys.Order());
             var client = Pan(game.Client.TheWorld);
             Assert.Equal(2, client.dropsBySourceMat.Count);
             var add = client.interactions.Single(i => i.ActionLangCode == "heldhelp-addmaterial");
-            Assert.Equal(new[] { "game:sand-granite", "game:gravel-granite" }, add.Itemstacks.Select(s => s.Collectible.Code.ToString()));
+            Assert.Equal(new[] { "game:sand-granite", "game:gravel-granite", "game:sand-limestone", "game:gravel-andesite" }, add.Itemstacks.Select(s => s.Collectible.Code.ToString()));
             Assert.Equal(2, client.interactions.Length);
             Assert.Single(game.Server.Log.Lines, l => l.Contains("в дроп-таблице 2 материалов"));
             Assert.Single(game.Client.Log.Lines, l => l.Contains("в дроп-таблице 2 материалов"));

@@ -118,8 +118,8 @@ namespace StandIn
                 b.Code = new AssetLocation(code);
                 if (attributes != null) b.Attributes = JsonObject.Parse(attributes);
                 api.TheWorld.BlockList.Add(b);
-                b.OnLoaded(api);
             }
+            foreach (var b in api.TheWorld.BlockList) b.OnLoaded(api);
         }
 
         internal void Post(string channel, Type type, byte[] data, bool toServer, IServerPlayer to) => mail.Enqueue((channel, type, data, toServer, to));
