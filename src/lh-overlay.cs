@@ -162,10 +162,16 @@ namespace LorlaRia
         public override bool ShouldReceiveRenderEvents() => true;
         public override double DrawOrder => order;
 
+        bool warned;
         public override void OnRenderGUI(float deltaTime)
         {
             try { draw?.Invoke(deltaTime); }
-            catch { }
+            catch (Exception e)
+            {
+                if (warned) return;
+                warned = true;
+                capi.Logger.Warning("[lorlaria] overlay draw: {0}", e.Message);
+            }
         }
 
         public override bool TryClose() => false;

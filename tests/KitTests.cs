@@ -18,7 +18,7 @@ namespace LorlaRia.Tests
         sealed class Window : LhDialog
         {
             public readonly GlobalKey Tap = new(), Locked = new(), Hold = new(), Tab = new(), Step = new(), Slide = new(), Well = new();
-            public readonly Gui.Widgets.Scroll.ScrollController Scroll = new();
+            public Gui.Widgets.Scroll.ScrollController Scroll = new();
             public readonly Poke Poke = new();
             public int Taps, Commits, Builds, Prev, Next, TabTaps, LiveMs = 60000;
             public float Slid = -1;
@@ -34,7 +34,7 @@ namespace LorlaRia.Tests
                 new Live(() => { Builds++; return W.Txt("live", T.Body()); }, LiveMs, Poke),
                 new Live(() => new Stepper("v", () => Prev++, () => Next++), key: Step),
                 new Live(() => new TubeSlider(0, 0, 100, v => Slid = v, 200), key: Slide),
-                new ScrollWell(W.Col(4, Enumerable.Range(1, 20).Select(i => W.Txt("line " + i, T.Body())).ToArray()), 200, 60, Scroll, Well));
+                new Live(() => new ScrollWell(W.Col(4, Enumerable.Range(1, 20).Select(i => W.Txt("line " + i, T.Body())).ToArray()), 200, 60, Scroll, Well), LiveMs, Poke));
 
             public SKRectI Rect(GlobalKey k)
             {
@@ -170,6 +170,18 @@ namespace LorlaRia.Tests
             game.MouseWheel(well.X, well.Y, -100);
             Assert.Equal(w.Scroll.MaxOffset, w.Scroll.Offset);
             Assert.True(w.Scroll.MaxOffset > 300);
+
+            // A rebuild that hands the well another controller, or takes it away, keeps it scrolling.
+            w.Scroll = new();
+            w.Poke.Fire();
+            game.Step();
+            game.MouseWheel(well.X, well.Y, -1);
+            Assert.Equal(40f, w.Scroll.Offset);
+            w.Scroll = null;
+            w.Poke.Fire();
+            game.Step();
+            game.MouseWheel(well.X, well.Y, -1);
+            game.Step();
         }
 
         [Fact]

@@ -2,7 +2,8 @@
  * Puts content of any height in a fixed-size box that scrolls vertically, with a scrollbar, on a
  * sunken well surface. The state uses the caller's scroll controller when one is passed and
  * otherwise makes its own. Either way it attaches the controller to the owner's ticker before the
- * first build, so the view and the scrollbar share one scroll position.
+ * first build, and again when a rebuild changes it, so the view and the scrollbar share one
+ * scroll position.
  */
 using Gui.Core.Layout;
 using Gui.Widgets.Basic;
@@ -45,8 +46,19 @@ namespace LorlaRia.Ui
         public override void InitState()
         {
             base.InitState();
-            // A controller is created here only when none is passed, and only that one is disposed
-            // in Dispose.
+            // A controller is created here or in UpdateWidget only when none is passed, and only
+            // that one is disposed in Dispose.
+            if (Widget.External == null) own = new ScrollController();
+            Ctl.Attach(((Element)Element).Owner.GetTickerProvider());
+        }
+        /// <summary>
+        /// Attaches the controller that a rebuild newly passes, or makes its own when the passed one
+        /// is taken away, so the view and the scrollbar keep an attached position.
+        /// </summary>
+        public override void UpdateWidget(ScrollWell oldWidget)
+        {
+            base.UpdateWidget(oldWidget);
+            if (oldWidget?.External == Widget.External || (Widget.External == null && own != null)) return;
             if (Widget.External == null) own = new ScrollController();
             Ctl.Attach(((Element)Element).Owner.GetTickerProvider());
         }
