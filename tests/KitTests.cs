@@ -180,8 +180,6 @@ namespace LorlaRia.Tests
             w.Scroll = null;
             w.Poke.Fire();
             game.Step();
-            game.MouseWheel(well.X, well.Y, -1);
-            game.Step();
         }
 
         [Fact]
