@@ -14,7 +14,7 @@ using OpenTK.Mathematics;
 namespace LorlaRia.Ui
 {
     /// <summary>
-    /// Формат панелей HUD (6.17.c): панель — плита Looks.Hud, плюс стандартные
+    /// Формат панелей HUD: панель — плита Looks.Hud, плюс стандартные
     /// места на экране и стили текста.
     /// </summary>
     public static class HudPanel

@@ -20,7 +20,7 @@ using Vintagestory.API.Common;
 namespace LorlaRia.Ui
 {
     /// <summary>
-    /// Общий слой HUD (6.5): пассивные панели плагинов в одном окне поверх игры.
+    /// Общий слой HUD: пассивные панели плагинов в одном окне поверх игры.
     /// Панель регистрируется фабрикой `Func{Widget}`; панели идут в порядке order.
     ///
     /// HUD не принимает ввод: `ShouldReceiveKeyboardEvents = false` и `ShouldReceiveMouseEvents = false`,

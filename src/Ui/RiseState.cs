@@ -11,7 +11,7 @@ using OpenTK.Mathematics;
 
 namespace LorlaRia.Ui
 {
-    /// <summary>4.3.f: подъём секции на Dy px (по умолчанию 10) при появлении, opacity+offset, 0.30 s ease-out. InitState стартует анимацию сразу.</summary>
+    /// <summary>Подъём секции на Dy px (по умолчанию 10) при появлении, opacity+offset, 0.30 s ease-out. InitState стартует анимацию сразу.</summary>
     internal sealed class RiseState : State<Rise>
     {
         AnimationController ctl;
