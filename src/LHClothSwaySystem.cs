@@ -330,8 +330,8 @@ public class LHClothSwaySystem : ModSystem, IRenderer
             // These floors start below any real need, so a leg that is out of reach leaves the
             // flap free.
             float n1 = -90, n2 = -180, ns = -90; // первое плечо / второе / лоскут целиком
-            float O = f.HingeX, Y = f.HingeY, dr = f.Front ? -1 : 1;
-            float L = f.Len1 + f.Len2;
+            float hx = f.HingeX, hy = f.HingeY, dr = f.Front ? -1 : 1;
+            float len = f.Len1 + f.Len2;
             float cur = f.Out * f.A1;
             for (int s = 0; s < 2; s++)
             {
@@ -342,9 +342,9 @@ public class LHClothSwaySystem : ModSystem, IRenderer
                 // turns only with the thigh; the one at y -8.5 also turns with the shin.
                 Leg(ta, 0, f.Front ? 0 : 5, -6, out float a1x, out float a1y);
                 Leg(ta, tb, f.Front ? .1f : 4.9f, -8.5f, out float c1x, out float c1y);
-                n1 = Math.Max(n1, Math.Max(Need(f, O, Y, a1x, a1y, f.Len1 + 0.6f), Need(f, O, Y, c1x, c1y, f.Len1 + 0.6f)));
+                n1 = Math.Max(n1, Math.Max(Need(f, hx, hy, a1x, a1y, f.Len1 + 0.6f), Need(f, hx, hy, c1x, c1y, f.Len1 + 0.6f)));
                 if (f.P2 != null)
-                    ns = Math.Max(ns, Math.Max(Need(f, O, Y, a1x, a1y, L + 0.6f), Need(f, O, Y, c1x, c1y, L + 0.6f)));
+                    ns = Math.Max(ns, Math.Max(Need(f, hx, hy, a1x, a1y, len + 0.6f), Need(f, hx, hy, c1x, c1y, len + 0.6f)));
             }
             // The first arm is raised to at least three quarters of the whole-flap clearance, and
             // the second arm covers the rest.
@@ -362,7 +362,7 @@ public class LHClothSwaySystem : ModSystem, IRenderer
             float m = cur * GameMath.PI / 180;
             // This is the end of the first arm at its clamped angle, and dr mirrors x for front
             // flaps.
-            float eX = O + dr * GameMath.Sin(m) * f.Len1, eY = Y - GameMath.Cos(m) * f.Len1;
+            float eX = hx + dr * GameMath.Sin(m) * f.Len1, eY = hy - GameMath.Cos(m) * f.Len1;
             for (int s = 0; s < 2; s++)
             {
                 ElementPose th = s == 0 ? thighL : thighR, sh = s == 0 ? shinL : shinR;

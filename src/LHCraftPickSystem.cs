@@ -726,9 +726,9 @@ namespace LorlaRia
         public static volatile bool On;
         public static ILogger Log;
 
-        private static readonly object L = new();
+        private static readonly object sync = new();
         /// <summary>Число вызовов, суммарное и максимальное время — по имени таймера.</summary>
-        private static readonly Dictionary<string, long[]> S = new();
+        private static readonly Dictionary<string, long[]> timers = new();
 
         private static long startTs;
         private static long stopTs;
@@ -747,9 +747,9 @@ namespace LorlaRia
                 {
                     // The time is recorded in finally, so a failing call is still counted.
                     long d = System.Diagnostics.Stopwatch.GetTimestamp() - t0;
-                    lock (L)
+                    lock (sync)
                     {
-                        if (!S.TryGetValue(name, out var v)) S[name] = v = new long[3];
+                        if (!timers.TryGetValue(name, out var v)) timers[name] = v = new long[3];
                         v[0]++;
                         v[1] += d;
                         if (d > v[2]) v[2] = d;
@@ -787,7 +787,7 @@ namespace LorlaRia
         public static void Start()
         {
             // Clears earlier samples; stopTs 0 means the measurement is still running.
-            lock (L) { S.Clear(); startTs = System.Diagnostics.Stopwatch.GetTimestamp(); stopTs = 0; }
+            lock (sync) { timers.Clear(); startTs = System.Diagnostics.Stopwatch.GetTimestamp(); stopTs = 0; }
             On = true;
         }
 
@@ -796,13 +796,13 @@ namespace LorlaRia
             // Clearing On before taking stopTs lets calls already in flight still add to the
             // totals.
             On = false;
-            lock (L) stopTs = System.Diagnostics.Stopwatch.GetTimestamp();
+            lock (sync) stopTs = System.Diagnostics.Stopwatch.GetTimestamp();
         }
 
         /// <summary>Отчёт по замеру — текст.</summary>
         public static string Report(int top = 20)
         {
-            lock (L)
+            lock (sync)
             {
                 double f = System.Diagnostics.Stopwatch.Frequency;
                 // The window runs up to now while measuring, or up to Stop once stopped, in
@@ -813,14 +813,14 @@ namespace LorlaRia
                 // A startTs of 0 means Start has never been called.
                 if (startTs == 0 || win <= 0) return "Замер не запускался: lhperf start";
 
-                double sum = System.Linq.Enumerable.Sum(S.Values, v => v[1]) / f * 1000d;
+                double sum = System.Linq.Enumerable.Sum(timers.Values, v => v[1]) / f * 1000d;
                 var b = new System.Text.StringBuilder();
                 // Milliseconds per second divided by 10 gives percent of one core: 5 ms/s reads as
                 // 0.500%.
                 b.AppendLine($"Окно {win:0.0} с, таймеры мода всего {sum:0.0} мс = {sum / win:0.00} мс/с" +
                     $" ({sum / win / 10d:0.000}% одного ядра){(On ? ", идёт" : "")}");
                 // Lists the timers with the largest total time first, capped at top.
-                foreach (var kv in System.Linq.Enumerable.Take(System.Linq.Enumerable.OrderByDescending(S, k => k.Value[1]), top))
+                foreach (var kv in System.Linq.Enumerable.Take(System.Linq.Enumerable.OrderByDescending(timers, k => k.Value[1]), top))
                 {
                     var v = kv.Value;
                     // Columns: share of the window in ms/s, calls, average µs per call (Max avoids

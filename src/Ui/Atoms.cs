@@ -161,13 +161,13 @@ internal sealed class RoundButtonState : State<RoundButton>
     public override Widget Build(BuildContext ctx)
     {
         var w = Widget;
-        var h = Pal.Dark;
+        var dark = Pal.Dark;
         var lit = hover || press;
 
         // The resting face borrows the fill of the plate "rest" look, so it matches plates; hover
         // and press use the dark palette's accent and deep brass.
-        var face = press ? h.BrassDeep : hover ? h.Accent : Looks.Plate("rest").Fill;
-        var edge = h.Brass;
+        var face = press ? dark.BrassDeep : hover ? dark.Accent : Looks.Plate("rest").Fill;
+        var edge = dark.Brass;
 
         // The same size, 0.72 of the diameter, is used for measuring and for drawing, so the
         // offset fits the drawn text. A 26 px button draws an 18.72 px glyph.
@@ -176,7 +176,7 @@ internal sealed class RoundButtonState : State<RoundButton>
         var body = new Stack([
             new Surface(new Look { Fill = face, Border = edge, BorderW = 1 }, null, w.Size, w.Size),
             new Positioned(0, mark, null, null, w.Size, w.Size, new Center(
-                new Text(w.Glyph ?? "", T.Centered(T.Plate(w.Size * 0.72f, lit ? h.OnAccent : Pal.Brass))))),
+                new Text(w.Glyph ?? "", T.Centered(T.Plate(w.Size * 0.72f, lit ? dark.OnAccent : Pal.Brass))))),
         ]);
 
         // There is no disabled state: every tap plays the press sound and calls OnTap.

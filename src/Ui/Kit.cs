@@ -80,12 +80,12 @@ namespace LorlaRia.Ui
         /// </summary>
         public static string DiskRoot;
 
-        public static readonly (int a, int h, int c, int l) FrameSlice = (5, 5, 5, 5);
-        public static readonly (int a, int h, int c, int l) PlankSlice = (4, 0, 4, 0);
-        public static readonly (int a, int h, int c, int l) PlateSlice = (4, 4, 4, 4);
-        public static readonly (int a, int h, int c, int l) WellSlice = (3, 3, 3, 3);
-        public static readonly (int a, int h, int c, int l) TabSlice = (4, 4, 4, 4);
-        public static readonly (int a, int h, int c, int l) NoSlice = (0, 0, 0, 0);
+        public static readonly (int l, int t, int r, int b) FrameSlice = (5, 5, 5, 5);
+        public static readonly (int l, int t, int r, int b) PlankSlice = (4, 0, 4, 0);
+        public static readonly (int l, int t, int r, int b) PlateSlice = (4, 4, 4, 4);
+        public static readonly (int l, int t, int r, int b) WellSlice = (3, 3, 3, 3);
+        public static readonly (int l, int t, int r, int b) TabSlice = (4, 4, 4, 4);
+        public static readonly (int l, int t, int r, int b) NoSlice = (0, 0, 0, 0);
 
         static ThemeData theme;
         public static ThemeData Theme
@@ -114,39 +114,39 @@ namespace LorlaRia.Ui
                 text.Body = T.Body(15); text.Label = T.Label(13); text.Caption = T.Caption(12);
 
                 const float slot = 48f;
-                var soil1 = ItemSlotStyle.DefaultTheme(scheme);
-                soil1.Size = slot;
-                soil1.BackgroundColor = new Vector4(0, 0, 0, 0);
+                var slotStyle = ItemSlotStyle.DefaultTheme(scheme);
+                slotStyle.Size = slot;
+                slotStyle.BackgroundColor = new Vector4(0, 0, 0, 0);
                 // Zero alpha at rest, so a slot's border colour appears only on hover, at 70%
                 // alpha.
-                soil1.BorderColor = Pal.A(P.Accent, 0);
-                soil1.BorderHoverColor = Pal.A(P.Accent, .7f);
-                soil1.HoverColor = Pal.A(P.Parchment, .07f);
+                slotStyle.BorderColor = Pal.A(P.Accent, 0);
+                slotStyle.BorderHoverColor = Pal.A(P.Accent, .7f);
+                slotStyle.HoverColor = Pal.A(P.Parchment, .07f);
 
-                var field1 = TextFieldStyle.Default(scheme, text);
-                field1.FillColor = Pal.WellDark; field1.HoverFillColor = Pal.Hex("221b15"); field1.FocusFillColor = Pal.Hex("17100a");
-                field1.BorderColor = Pal.Hair; field1.HoverBorderColor = Pal.BrassDeep; field1.FocusBorderColor = Pal.Accent;
-                field1.BorderThickness = 1f; field1.CornerRadius = new Vector4(0);
-                field1.Height = 32f;
-                field1.TextStyle = T.Body(16);
-                field1.CursorColor = Pal.Accent; field1.SelectionColor = Pal.A(Pal.Accent, .3f);
+                var fieldStyle = TextFieldStyle.Default(scheme, text);
+                fieldStyle.FillColor = Pal.WellDark; fieldStyle.HoverFillColor = Pal.Hex("221b15"); fieldStyle.FocusFillColor = Pal.Hex("17100a");
+                fieldStyle.BorderColor = Pal.Hair; fieldStyle.HoverBorderColor = Pal.BrassDeep; fieldStyle.FocusBorderColor = Pal.Accent;
+                fieldStyle.BorderThickness = 1f; fieldStyle.CornerRadius = new Vector4(0);
+                fieldStyle.Height = 32f;
+                fieldStyle.TextStyle = T.Body(16);
+                fieldStyle.CursorColor = Pal.Accent; fieldStyle.SelectionColor = Pal.A(Pal.Accent, .3f);
 
-                var dd1 = DropdownStyle.Default(scheme, text);
-                dd1.ButtonColor = Pal.WellDark; dd1.BorderColor = Pal.Hair; dd1.BorderThickness = 1f;
-                dd1.ButtonCornerRadius = 0f;
-                dd1.MenuColor = Pal.Hex("221b15"); dd1.MenuCornerRadius = 0f; dd1.ItemCornerRadius = 0f;
-                dd1.SelectionColor = Pal.A(Pal.Accent, .16f); dd1.HoverColor = Pal.A(Pal.Accent, .08f);
-                dd1.SelectionAccentColor = Pal.Accent;
-                dd1.TextStyle = T.Body(15);
-                dd1.ChevronColor = Pal.ParchmentDim;
+                var dropdownStyle = DropdownStyle.Default(scheme, text);
+                dropdownStyle.ButtonColor = Pal.WellDark; dropdownStyle.BorderColor = Pal.Hair; dropdownStyle.BorderThickness = 1f;
+                dropdownStyle.ButtonCornerRadius = 0f;
+                dropdownStyle.MenuColor = Pal.Hex("221b15"); dropdownStyle.MenuCornerRadius = 0f; dropdownStyle.ItemCornerRadius = 0f;
+                dropdownStyle.SelectionColor = Pal.A(Pal.Accent, .16f); dropdownStyle.HoverColor = Pal.A(Pal.Accent, .08f);
+                dropdownStyle.SelectionAccentColor = Pal.Accent;
+                dropdownStyle.TextStyle = T.Body(15);
+                dropdownStyle.ChevronColor = Pal.ParchmentDim;
 
-                var sl1 = SliderStyle.Default(scheme);
+                var sliderStyle = SliderStyle.Default(scheme);
                 // All slider colours are fully transparent; only the track and thumb dimensions
                 // carry values.
-                sl1.ActiveColor = Pal.Clear; sl1.InactiveColor = Pal.Clear; sl1.ThumbColor = Pal.Clear;
-                sl1.TrackHeight = 10f; sl1.ThumbWidth = 10f; sl1.ThumbHeight = 20f; sl1.ThumbRadius = 0f;
+                sliderStyle.ActiveColor = Pal.Clear; sliderStyle.InactiveColor = Pal.Clear; sliderStyle.ThumbColor = Pal.Clear;
+                sliderStyle.TrackHeight = 10f; sliderStyle.ThumbWidth = 10f; sliderStyle.ThumbHeight = 20f; sliderStyle.ThumbRadius = 0f;
 
-                theme = new ThemeData(scheme, text, null, soil1, null, dd1, null, null, sl1, null, field1, null);
+                theme = new ThemeData(scheme, text, null, slotStyle, null, dropdownStyle, null, null, sliderStyle, null, fieldStyle, null);
                 return theme;
             }
         }

@@ -176,11 +176,11 @@ namespace LorlaRia.Ui
                         return;   // не чаще 30 Hz — вдоволь для окна 2D
                     lastTs = ts;
                     Collect();
-                    bool e = built.Count == 0;
+                    bool empty = built.Count == 0;
                     // Nothing is rebuilt while the list stays empty. Any non-empty result rebuilds
                     // every time, since factories may return new content.
-                    if (e && wasEmpty) return;   // было пусто и осталось пусто
-                    wasEmpty = e;
+                    if (empty && wasEmpty) return;   // было пусто и осталось пусто
+                    wasEmpty = empty;
                     // An empty SetState only marks the state dirty, so Build runs on the freshly
                     // collected widgets.
                     SetState(() => { });

@@ -121,7 +121,7 @@ internal sealed class RenderSurface : RenderProxyBox
     }
 
     // A 9-slice baked into a pixel image and placed on the surface rect: see PixelPaint.
-    private static void DrawBaked(SKCanvas cv, SKBitmap tex, (int Top, int Right, int Bottom, int Left) slice, float w, float h)
+    private static void DrawBaked(SKCanvas cv, SKBitmap tex, (int l, int t, int r, int b) slice, float w, float h)
     {
         var img = PixelPaint.Image(tex);
         if (img is null) return;
@@ -171,10 +171,10 @@ internal sealed class RenderSurface : RenderProxyBox
             // The grain and the progress travel are clipped to the surface rect.
             cv.Save();
             cv.ClipRect(rect, SKClipOperation.Intersect, true);
-            var kv = Kit.Tex("fill");
+            var fillTex = Kit.Tex("fill");
             // The fill texture is baked unsliced and multiplied over the flat colour, then the
             // blend mode is set back by hand.
-            if (kv is not null) { Reset(); P.BlendMode = SKBlendMode.Multiply; DrawBaked(cv, kv, Kit.NoSlice, w, h); P.BlendMode = SKBlendMode.SrcOver; }
+            if (fillTex is not null) { Reset(); P.BlendMode = SKBlendMode.Multiply; DrawBaked(cv, fillTex, Kit.NoSlice, w, h); P.BlendMode = SKBlendMode.SrcOver; }
             if (progress > 0f && progressColor.W > 0f)
             {
                 Reset();
