@@ -74,7 +74,7 @@ public class LHClothSwaySystem : ModSystem, IRenderer
             if (pl == self && self.CameraMode == EnumCameraMode.FirstPerson && !self.ImmersiveFpMode) continue;
             // Only the AnimatorBase pose API is used, so entities with another animator are
             // skipped and get no Body.
-            if ((e.AnimManager?.Animator as AnimatorBase) is not { } an) continue;
+            if (e.AnimManager?.Animator is not AnimatorBase an) continue;
 
             if (!bodies.TryGetValue(e.EntityId, out Body body)) bodies[e.EntityId] = body = new Body();
             // An entity is marked seen even when it has no flaps, so its Body survives and Bind is
@@ -330,7 +330,7 @@ public class LHClothSwaySystem : ModSystem, IRenderer
             // These floors start below any real need, so a leg that is out of reach leaves the
             // flap free.
             float n1 = -90, n2 = -180, ns = -90; // первое плечо / второе / лоскут целиком
-            float hx = f.HingeX, hy = f.HingeY, dr = f.Front ? -1 : 1;
+            float hx = f.HingeX, hy = f.HingeY;
             float len = f.Len1 + f.Len2;
             float cur = f.Out * f.A1;
             for (int s = 0; s < 2; s++)
@@ -360,9 +360,9 @@ public class LHClothSwaySystem : ModSystem, IRenderer
             if (f.P2 == null) return;
             // второе плечо — от конца первого
             float m = cur * GameMath.PI / 180;
-            // This is the end of the first arm at its clamped angle, and dr mirrors x for front
+            // This is the end of the first arm at its clamped angle, and Out mirrors x for front
             // flaps.
-            float eX = hx + dr * GameMath.Sin(m) * f.Len1, eY = hy - GameMath.Cos(m) * f.Len1;
+            float eX = hx + f.Out * GameMath.Sin(m) * f.Len1, eY = hy - GameMath.Cos(m) * f.Len1;
             for (int s = 0; s < 2; s++)
             {
                 ElementPose th = s == 0 ? thighL : thighR, sh = s == 0 ? shinL : shinR;

@@ -530,14 +530,14 @@ namespace LorlaRia
         public static bool IsKnockedOut(Entity e)
         {
             // A missing key reads as 0, so an entity without the attribute is not knocked out.
-            return e != null && ((TreeAttribute)e.WatchedAttributes).GetFloat(KoLeft, 0f) > 0f;
+            return e != null && e.WatchedAttributes.GetFloat(KoLeft, 0f) > 0f;
         }
 
         public static bool IsBound(Entity e)
         {
             if (e == null) return false;
             // A null entity counts as not bound.
-            return ((TreeAttribute)e.WatchedAttributes).GetBool(Bound);
+            return e.WatchedAttributes.GetBool(Bound);
         }
 
         /// <summary>
@@ -556,7 +556,7 @@ namespace LorlaRia
         public static float VervaFx(Entity e, string k)
         {
             // A null entity, watched attributes or effect tree all end at the ?? and give 0.
-            return ((TreeAttribute)e?.WatchedAttributes)?.GetTreeAttribute(VervaFxTree)?.GetFloat(k, 0f) ?? 0f;
+            return e?.WatchedAttributes?.GetTreeAttribute(VervaFxTree)?.GetFloat(k, 0f) ?? 0f;
         }
     }
 
@@ -809,7 +809,7 @@ namespace LorlaRia
                 // seconds.
                 double win = ((stopTs != 0
                     ? stopTs : System.Diagnostics.Stopwatch.GetTimestamp()) - startTs)
-                    / (double)System.Diagnostics.Stopwatch.Frequency;
+                    / f;
                 // A startTs of 0 means Start has never been called.
                 if (startTs == 0 || win <= 0) return "Замер не запускался: lhperf start";
 

@@ -16,7 +16,6 @@ using Gui.Widgets.Framework;
 using Gui.Widgets.Input;
 using Gui.Widgets.Layout;
 using OpenTK.Mathematics;
-using Vintagestory.API.Common;
 
 namespace LorlaRia.Ui;
 
@@ -523,7 +522,7 @@ internal sealed class LiveState : State<Live>
             {
                 // Never reset, so one state logs at most once in its lifetime.
                 warned = true;
-                (Kit.Api as ICoreAPI)?.Logger.Warning("[lorlaria] интерфейс: {0}", ex);
+                Kit.Api?.Logger.Warning("[lorlaria] интерфейс: {0}", ex);
             }
             return new Text("…", T.Caption(13));
         }

@@ -38,7 +38,7 @@ namespace LorlaRia.Ui
             // heading stops short of the button, which sits 14 px from the edge.
             var head = new Padding(
                 EdgeInsets.Only(0f, 0f, onClose == null ? 0 : 34f, 0f),
-                trailing == null ? (Widget)t : W.Row(12f, t, trailing));
+                trailing == null ? t : W.Row(12f, t, trailing));
             var panel = new Surface(Looks.Window,
                 new Padding(EdgeInsets.Only(24f, 18f, 24f, 22f),
                     new Column(14f, children: new Widget[] { head, body })));

@@ -174,7 +174,7 @@ public class LHNotice : ModSystem
         if (capi == null || text == null) return;
         // Before StartClientSide has run there is no instance to push to, so the text goes to the
         // vanilla error display instead.
-        if (client == null) { capi.TriggerIngameError((object)capi.World, code, text); return; }
+        if (client == null) { capi.TriggerIngameError(capi.World, code, text); return; }
         client.Push(code, text, tone ?? ToneOf(code));
     }
 

@@ -194,14 +194,13 @@ namespace LorlaRia.Ui
                 built.Clear();
                 foreach (var p in panels)
                 {
-                    Func<Widget> f = p.panel;
                     Widget w = null;
                     try
                     {
                         // The dark palette is active only for the duration of the factory call.
                         using (Pal.Use(Pal.Dark))
                         {
-                            w = f();   // панели строятся в тёмной палитре
+                            w = p.panel();   // панели строятся в тёмной палитре
                         }
                     }
                     catch (Exception x) { Kit.Api?.Logger.Debug("[lorlaria] панель HUD: {0}", x.Message); }

@@ -141,7 +141,6 @@ internal sealed class RenderSurface : RenderProxyBox
     // The paint order: shadow, fill, grain, clipped progress fill, inset shade, highlight, border last.
     protected override void PaintInternal(PaintingContext context)
     {
-        var look = this.look;
         float w = Size.X, h = Size.Y;
         if (look is null || w <= 0 || h <= 0) return;
 
@@ -205,8 +204,7 @@ internal sealed class RenderSurface : RenderProxyBox
         // The radius never exceeds half the shorter side, so Radius 8 on a 10-high surface becomes
         // 5.
         float r = Math.Min(look.Radius, Math.Min(w, h) / 2f);
-        var skRect = SKRect.Create(0f, 0f, w, h);
-        using var rr = new SKRoundRect(skRect, r, r);
+        using var rr = new SKRoundRect(rect, r, r);
 
         // The shadow, with a blur sigma of half the shadow blur.
         if (look.Shadow.W > 0f && look.ShadowBlur > 0f)
@@ -232,7 +230,7 @@ internal sealed class RenderSurface : RenderProxyBox
         if (look.Grain)
         {
             var g = Grain();
-            if (g is not null) { Reset(); P.Shader = g; P.BlendMode = SKBlendMode.Multiply; cv.DrawRect(skRect, P); P.BlendMode = SKBlendMode.SrcOver; }
+            if (g is not null) { Reset(); P.Shader = g; P.BlendMode = SKBlendMode.Multiply; cv.DrawRect(rect, P); P.BlendMode = SKBlendMode.SrcOver; }
         }
 
         // The progress travel, clipped to the surface.
@@ -251,7 +249,7 @@ internal sealed class RenderSurface : RenderProxyBox
             // The gradient fades from the full inset colour at the top to transparent at 7 pixels,
             // or at half the height on short surfaces: h 10 fades by y 5.
             P.Shader = SKShader.CreateLinearGradient(new SKPoint(0f, 0f), new SKPoint(0f, Math.Min(7f, h / 2f)), new[] { i0, i0.WithAlpha(0) }, null, SKShaderTileMode.Clamp);
-            cv.DrawRect(skRect, P);
+            cv.DrawRect(rect, P);
             P.Shader.Dispose();
         }
 

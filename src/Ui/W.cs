@@ -67,8 +67,7 @@ public static class W
     /// </summary>
     static GuiWidget[] Clean(GuiWidget?[] ws)
     {
-        var list = Array.FindAll(ws, w => w is not null)!;
-        return list;
+        return Array.FindAll(ws, w => w is not null)!;
     }
 
     // A recessed inner surface: the metal well and its track.
@@ -103,8 +102,7 @@ public static class W
         // Both branches draw the same text, and a fixed width only wraps it in a SizedBox of
         // exactly that width.
         if (width is null) return Txt(s, T.Strong(14, Pal.Brass));
-        GuiWidget body = Txt(s, T.Strong(14, Pal.Brass));
-        return new SizedBox(width: width, child: body);
+        return new SizedBox(width: width, child: Txt(s, T.Strong(14, Pal.Brass)));
     }
 
     // Inventory slots.
