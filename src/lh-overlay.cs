@@ -94,10 +94,10 @@ namespace LorlaRia
 			}
 			var z = HoldZone;
 			var bar = z != null && z.Length == 2
-				? new Tube(0f, Pal.Hex("d6b260"), 300, 2,
+				? new Tube(0f, Pal.Hex("d6b260"), 300, Kit.Px,
 					new[] { (z[0], Pal.Hex("8a6a3a")), (z[1], Pal.Hex("7fc35a")),
 					(1f, Pal.Hex("c0392b")) }, Math.Min(1f, Hold))
-				: new Tube(Math.Min(1f, Hold), Pal.Hex("d6b260"), 300, 2);
+				: new Tube(Math.Min(1f, Hold), Pal.Hex("d6b260"), 300, Kit.Px);
 			if (string.IsNullOrEmpty(HoldCaption)) return HudPanel.UnderCrosshair(bar);
 			const float d = 6;
 			return HudPanel.UnderCrosshair(HudPanel.Frame(ColC(d,

@@ -140,7 +140,7 @@ internal sealed class RoundButtonState : State<RoundButton>
         if (optical.TryGetValue((glyph, px), out var v)) return v;
 
         // Falls back to Skia's default typeface when the named face is not registered.
-        var typeface = Gui.Rendering.Text.FontRegistry.GetCustomTypeface("EB Garamond", Gui.Rendering.Text.FontWeight.Medium) ?? SkiaSharp.SKTypeface.Default;
+        var typeface = Gui.Rendering.Text.FontRegistry.GetCustomTypeface(Fonts.Body, Gui.Rendering.Text.FontWeight.Medium) ?? SkiaSharp.SKTypeface.Default;
         using var f = new SkiaSharp.SKFont(typeface, px) { Subpixel = true, Edging = SkiaSharp.SKFontEdging.Antialias, LinearMetrics = true, Hinting = SkiaSharp.SKFontHinting.None };
         var m = f.Metrics;
         // линия набора — не середина знака: серифы уводят центр наружного контура вниз
@@ -415,7 +415,7 @@ public sealed class TubeSlider : StatelessWidget
         // with colors passed as null, lies on top across the whole box to take input.
         return new SizedBox(width, 24, new Stack(
         [
-            new Positioned(0, 7, null, null, width, 10, new Tube(t, fill, width)),
+            new Positioned(0, 7, null, null, width, Tube.Height2, new Tube(t, fill, width)),
             new Positioned(t * (width - 10), 2, null, null, 10, 20, new Surface(Looks.Knob, null, 10, 20)),
             // Касание — сам слайдер поверх полосы: вся зона полосы — его ход.
             new Positioned(0, 0, null, null, width, 24, new MouseRegion(

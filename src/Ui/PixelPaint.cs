@@ -155,7 +155,7 @@ public sealed class PixelNine : SingleChildWidget
     /// px defaults to 2 device pixels per texel, tint to opaque white, and center to true. A width
     /// or height fixes that dimension.
     /// </summary>
-    public PixelNine(SKBitmap texture, (int, int, int, int) slice, Widget child = null, float px = 2,
+    public PixelNine(SKBitmap texture, (int, int, int, int) slice, Widget child = null, float px = Kit.Px,
         Vector4? tint = null, bool center = true, float? width = null, float? height = null, Key key = null) : base(child, key)
     {
         tex = texture;
@@ -186,7 +186,7 @@ internal sealed class RenderPixelNine : RenderProxyBox
     private (int, int, int, int) slice;
     private float? fw;
     private float? fh;
-    private float px = 2;
+    private float px = Kit.Px;
     private Vector4 tint = Vector4.One;
     private bool center = true;
 

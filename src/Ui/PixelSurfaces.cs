@@ -108,7 +108,7 @@ public sealed class Tube : RenderObjectWidget
     private readonly Swatch pal = Pal.Cur;
     private readonly (float, Vector4)[] zones;
 
-    public Tube(float frac, Vector4 fill, float? width = null, float px = 2,
+    public Tube(float frac, Vector4 fill, float? width = null, float px = Kit.Px,
                 (float, Vector4)[] zones = null, float marker = -1, float[] marks = null, bool ticks = false, Key key = null) : base(key)
     {
         // frac is clamped to 0 to 1, and a missing width is stored as NaN, meaning use the
@@ -132,7 +132,7 @@ internal sealed class RenderTube : RenderBox
     private float frac;
     private Vector4 fill;
     private float width = float.NaN;
-    private float px = 2;
+    private float px = Kit.Px;
     private (float, Vector4)[] zones;
     private float marker = -1;
     private float[] marks;

@@ -130,7 +130,7 @@ internal sealed class RenderSurface : RenderProxyBox
         int oW = Math.Max(1, (int)Math.Ceiling(w - 0.01f)), oH = Math.Max(1, (int)Math.Ceiling(h - 0.01f));
         // A surface wider or taller than 4096 pixels skips the bake and draws nothing.
         if (oW > 4096 || oH > 4096) return;
-        var baked = PixelPaint.Baked(tex, img, slice, 2f, true, oW, oH);
+        var baked = PixelPaint.Baked(tex, img, slice, Kit.Px, true, oW, oH);
         Reset();
         P.IsAntialias = false;
         P.ColorFilter = null;
